@@ -1,7 +1,9 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BridaRoBL;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BridaRo.Tests
@@ -23,6 +25,32 @@ namespace BridaRo.Tests
             Assert.Equal("brush", message.TaskOptions.CurrentTool);
             Assert.Equal("size", message.TaskOptions.CurrentToolOption);
             Assert.Equal("12", message.CrownEventValue);
+        }
+
+        [Fact]
+        public void PostToMgrDeliversToAListeningManager()
+        {
+            using (ManagerPipe manager = new ManagerPipe())
+            {
+                PostToMgr.SendToolOptionChanged("plugin", "changetoolvalue", new TaskOption { CurrentTool = "brush", CurrentToolOption = "opacity" });
+
+                JObject message = manager.Received();
+                Assert.Equal((uint)CommMessageBase.MsgId.TOOL_OPTION_CHANGED, (uint)message["id"]);
+                Assert.Equal("plugin", (string)message["plugin_guid"]);
+                Assert.Equal("changetoolvalue", (string)message["task_id"]);
+                Assert.Equal("brush", (string)message["task_options"]["current_tool"]);
+                Assert.Equal("opacity", (string)message["task_options"]["current_tool_option"]);
+            }
+        }
+
+        [Fact]
+        public void PostToMgrReturnsWhenNoManagerListens()
+        {
+            Stopwatch stopwatch = Stopwatch.StartNew();
+
+            PostToMgr.SendToolOptionChanged("plugin", "changetoolvalue", new TaskOption { CurrentTool = "brush", CurrentToolOption = "size" });
+
+            Assert.True(stopwatch.ElapsedMilliseconds < 2000);
         }
     }
 }
