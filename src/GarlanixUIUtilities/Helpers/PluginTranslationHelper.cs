@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -28,14 +27,7 @@ namespace GarlanixUIUtilities.Helpers
                 string stringsFilePath = Path.Combine(localizationDir, cultureName + ".json");
                 if (!string.IsNullOrEmpty(cultureName) && File.Exists(stringsFilePath))
                 {
-                    try
-                    {
-                        strings = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(stringsFilePath));
-                    }
-                    catch (Exception ex)
-                    {
-                        GarlanixTracer.TraceError($"PluginTranslationHelper.RegisterNewPlugin() - Reading {stringsFilePath} failed: {ex.Message}");
-                    }
+                    strings = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(stringsFilePath));
                     break;
                 }
             }
