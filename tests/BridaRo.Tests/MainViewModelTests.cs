@@ -14,8 +14,9 @@ using Xunit;
 namespace BridaRo.Tests
 {
     /// <summary>
-    /// MainViewModel called as MainScreen calls it. TAP on a shown overlay reads the keyboard,
-    /// which Mono lacks, so that path is not run here.
+    /// MainViewModel called as MainScreen calls it; states are checked under the names that the
+    /// item controls switch on. TAP on a shown overlay reads the keyboard, which Mono lacks, so
+    /// that path is not run here.
     /// </summary>
     public class MainViewModelTests : IDisposable
     {
@@ -119,8 +120,8 @@ namespace BridaRo.Tests
             Assert.Equal(new[] { "size", "opacity", "density" }, OptionNames);
             OverlayUI current = Assert.Single(_viewModel.OverlayUIElements, e => e.IsActive);
             Assert.Equal("opacity", current.OptionName);
-            Assert.Equal(OverlayVisualState.ShowHighlight, current.OverlayVisualState);
-            Assert.All(_viewModel.OverlayUIElements.Where(e => e != current), e => Assert.Equal(OverlayVisualState.ShowNormal, e.OverlayVisualState));
+            Assert.Equal(OverlayVisualState.Selected, current.OverlayVisualState);
+            Assert.All(_viewModel.OverlayUIElements.Where(e => e != current), e => Assert.Equal(OverlayVisualState.Shown, e.OverlayVisualState));
             Assert.Equal(new Size(3 * 160, 112), _windowSizes.Last());
         }
 
@@ -164,14 +165,14 @@ namespace BridaRo.Tests
 
             OverlayUI current = _viewModel.OverlayUIElements.Single(e => e.IsActive);
             Assert.Equal("size", current.OptionName);
-            Assert.Equal(OverlayDataStates.ShowIconAndValue, current.OverlayDataState);
+            Assert.Equal(OverlayDataStates.Value, current.OverlayDataState);
             Assert.Equal("10", current.OptionValue);
-            Assert.All(_viewModel.OverlayUIElements.Where(e => !e.IsActive), e => Assert.Equal(OverlayVisualState.ShowDisabled, e.OverlayVisualState));
+            Assert.All(_viewModel.OverlayUIElements.Where(e => !e.IsActive), e => Assert.Equal(OverlayVisualState.Faded, e.OverlayVisualState));
 
             Crown(CrownEventTypes.VALUE_CHANGED, value: "12");
 
             Assert.Equal("12", current.OptionValue);
-            Assert.Equal(OverlayDataStates.ShowIconAndValue, current.OverlayDataState);
+            Assert.Equal(OverlayDataStates.Value, current.OverlayDataState);
         }
 
         [Fact]
@@ -188,10 +189,10 @@ namespace BridaRo.Tests
 
             CrownTask(CrownEventTypes.VALUE_CHANGED, "90");
             CrownTask(CrownEventTypes.VALUE_CHANGED, "80");
-            Assert.Equal(OverlayDataStates.ShowRotatingLeft, task.OverlayDataState);
+            Assert.Equal(OverlayDataStates.RotateLeft, task.OverlayDataState);
 
             CrownTask(CrownEventTypes.VALUE_CHANGED, "95");
-            Assert.Equal(OverlayDataStates.ShowRotatingRight, task.OverlayDataState);
+            Assert.Equal(OverlayDataStates.RotateRight, task.OverlayDataState);
         }
 
         [Fact]
@@ -205,7 +206,7 @@ namespace BridaRo.Tests
 
                 OverlayUI current = Assert.Single(_viewModel.OverlayUIElements);
                 Assert.Equal("strength", current.OptionName);
-                Assert.Equal(OverlayVisualState.ShowHighlight, current.OverlayVisualState);
+                Assert.Equal(OverlayVisualState.Selected, current.OverlayVisualState);
 
                 JObject message = manager.Received();
                 Assert.Equal(_guid, (string)message["plugin_guid"]);
