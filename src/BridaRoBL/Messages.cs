@@ -6,7 +6,8 @@ namespace BridaRoBL
 {
     /// <summary>
     /// Every message on the pipe carries its id; ProcessMessage reads it first and then parses the
-    /// whole text again as the message type that the id names. Fields are snake_case on the wire.
+    /// whole text again as the message type that the id names. Fields are snake_case on the wire;
+    /// the messages inherit that naming from here.
     /// </summary>
     [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class MessageBase
@@ -36,20 +37,17 @@ namespace BridaRoBL
         }
     }
 
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class PluginRegisterMessage : CommMessageBase
     {
         public string PluginGuid { get; set; }
         public PluginToolsManifest Tools { get; set; }
     }
 
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class PluginUnregisterMessage : CommMessageBase
     {
         public string PluginGuid { get; set; }
     }
 
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class PluginDeactivateMessage : CommMessageBase
     {
         public string PluginGuid { get; set; }
@@ -62,7 +60,6 @@ namespace BridaRoBL
         public string CurrentToolOption { get; set; }
     }
 
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class CrownEventMessage : CommMessageBase
     {
         public string PluginGuid { get; set; }
@@ -73,7 +70,6 @@ namespace BridaRoBL
         public int ProcessId { get; set; }
     }
 
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class ToolChangeMessage : CommMessageBase
     {
         public string PluginGuid { get; set; }
@@ -85,7 +81,6 @@ namespace BridaRoBL
     /// DeviceEvent and TaskOptions are not sent by the manager; DPIViewModel fills them from Mode
     /// and IsEditing before handling the message.
     /// </summary>
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class DPIEventMessage : CommMessageBase
     {
         public CrownEventTypes DeviceEvent { get; set; }
@@ -100,7 +95,6 @@ namespace BridaRoBL
         public bool IsEditing { get; set; }
     }
 
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class NotificationEventMessage : CommMessageBase
     {
         public NotificationEventTypes Event { get; set; }
@@ -110,7 +104,6 @@ namespace BridaRoBL
         public int duration { get; set; }
     }
 
-    [JsonObject(NamingStrategyType = typeof(SnakeCaseNamingStrategy))]
     public class TaskStatusEventMessage : CommMessageBase
     {
         public TaskStatusEventTypes Event { get; set; }
