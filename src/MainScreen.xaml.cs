@@ -124,18 +124,19 @@ namespace BridaRo
                 try
                 {
                     // The window is made visible before capturing the mouse, and collapsed again
-                    // right after when hiding is requested, so the caller's hidden state is kept.
+                    // once the position is read when hiding is requested, so the caller's hidden
+                    // state is kept without dropping the capture before the read.
                     Visibility = Visibility.Visible;
                     Mouse.Capture(this);
+
+                    // Mouse.GetPosition returns coordinates relative to this window, so the point
+                    // is turned into screen coordinates further down by PointToScreen.
+                    screenPoint = Mouse.GetPosition(this);
 
                     if (hideDuringCalculation)
                     {
                         Visibility = Visibility.Collapsed;
                     }
-
-                    // Mouse.GetPosition returns coordinates relative to this window, so the point
-                    // is turned into screen coordinates further down by PointToScreen.
-                    screenPoint = Mouse.GetPosition(this);
                 }
                 catch (Exception ex)
                 {

@@ -142,19 +142,20 @@ namespace BridaRo
                 GarlanixTracer.TraceInformation("MainScreen.PositionOverlay() - Setting overlay position based on mouse coordinates");
                 try
                 {
-                    // The window is made visible before capture, and the finally block hides it
-                    // again when hideDuringCalculation is set.
+                    // The window is made visible before capture and hidden again only after the
+                    // position is read, so the capture holds for the read; the finally block hides
+                    // it too when hideDuringCalculation is set.
                     this.Visibility = Visibility.Visible;
                     System.Windows.Input.Mouse.Capture(this);
+
+                    // GetPosition returns coordinates relative to this window; PointToScreen below
+                    // turns them into screen coordinates.
+                    windowMiddlePoint = System.Windows.Input.Mouse.GetPosition(this);
 
                     if (hideDuringCalculation)
                     {
                         this.Visibility = Visibility.Hidden;
                     }
-
-                    // GetPosition returns coordinates relative to this window; PointToScreen below
-                    // turns them into screen coordinates.
-                    windowMiddlePoint = System.Windows.Input.Mouse.GetPosition(this);
                 }
                 catch (Exception)
                 {

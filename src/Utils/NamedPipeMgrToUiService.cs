@@ -150,8 +150,8 @@ namespace BridaRo.Utils
         }
 
         /// <summary>
-        /// The stream is held in a static field for the life of the thread, so it is not disposed
-        /// on this path.
+        /// The stream is held in a static field for the life of the thread and disposed when the
+        /// thread ends, so a later server can take the pipe name again.
         /// </summary>
         [SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope", Justification = "Coverity will not break flow go from server to client")]
         private static void PipeServer(object pipeName)
@@ -164,12 +164,13 @@ namespace BridaRo.Utils
             char[] charBuffer = new char[_bufferSize];
             int bytes;
             StringBuilder messageBuilder = new StringBuilder();
+            NamedPipeServerStream pipeServer = null;
 
             try
             {
                 // One inbound instance in message mode, so each client write arrives as its own
                 // message and IsMessageComplete marks its end.
-                _pipeServer = new NamedPipeServerStream((string)pipeName, PipeDirection.In, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                _pipeServer = pipeServer = new NamedPipeServerStream((string)pipeName, PipeDirection.In, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
                 while (true)
                 {
                     GarlanixTracer.TraceInformation($"[OVERLAY] [PIPEIPC] PipeServer thread waiting for connection, pipeName={pipeName}");
@@ -226,6 +227,12 @@ namespace BridaRo.Utils
                 // The pipe thread ends here, for example when the stream cannot be created, and no
                 // further connections are accepted.
                 GarlanixTracer.TraceInformation($"[OVERLAY] [PIPEIPC] [ERROR] Caught exception in MgrToUi pipe server: {exc.Message}");
+            }
+            finally
+            {
+                // Only the stream this thread created, so a failed second server leaves a
+                // running one alone.
+                pipeServer?.Dispose();
             }
         }
 

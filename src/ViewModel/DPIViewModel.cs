@@ -123,7 +123,6 @@ namespace BridaRo.ViewModel
                     if (_disableHintModeOnNextRender)
                     {
                         dPIOverlayUI.IsHintMode = false;
-                        _disableHintModeOnNextRender = false;
                     }
 
                     // Set the fadeout tiemr milliseconds
@@ -157,6 +156,8 @@ namespace BridaRo.ViewModel
                     this.OverlayUIElements.Add(dPIOverlayUI);
                 }
 
+                // Cleared after the loop, so every element of this render leaves hint mode.
+                _disableHintModeOnNextRender = false;
                 this._activePlugin = pluginGuid;
                 this._activeTool = selectedTool.Name;
 
