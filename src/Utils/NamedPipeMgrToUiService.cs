@@ -93,9 +93,6 @@ namespace BridaRo.Utils
                         }
                         GarlanixTracer.TraceInformation($"[OVERLAY] [PIPEIPC] Processing message={stringMsg}");
 
-                        // capture local copy for use by lambda
-                        string localDispacherMessage = stringMsg;
-
                         // Invoke handler in the UI thread
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -103,9 +100,9 @@ namespace BridaRo.Utils
                             // cannot come back through Invoke and end the dispatcher loop.
                             try
                             {
-                                if (localDispacherMessage != null)
+                                if (stringMsg != null)
                                 {
-                                    ProcessMessage(localDispacherMessage);
+                                    ProcessMessage(stringMsg);
                                 }
                                 else
                                 {
@@ -127,7 +124,7 @@ namespace BridaRo.Utils
                             }
                             catch (Exception e)
                             {
-                                GarlanixTracer.TraceError($"[OVERLAY] [PIPEIPC] [ERROR] Caught exception in PipeServer ProcessMessage: {e.Message}, Message: {localDispacherMessage}");
+                                GarlanixTracer.TraceError($"[OVERLAY] [PIPEIPC] [ERROR] Caught exception in PipeServer ProcessMessage: {e.Message}, Message: {stringMsg}");
                                 GarlanixTracer.TraceException(e);
                             }
                         });
