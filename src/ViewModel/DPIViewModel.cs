@@ -129,7 +129,7 @@ namespace BridaRo.ViewModel
                     if (dPIOverlayUI.IsHintMode)
                         _fadeoutTimerMiliseconds = 5000;
                     else
-                        _fadeoutTimerMiliseconds = 1.5 * 1000;
+                        _fadeoutTimerMiliseconds = FADEOUT_TIMER_INTERVAL;
 
                     dPIOverlayUI.OverlayVisualState = OverlayVisualState.Visible;
 
@@ -412,27 +412,27 @@ namespace BridaRo.ViewModel
             //Disable blur in all cases
             this.RaiseSetBackgroundBlur(false);
 
-            var newVm = this.OverlayUIElements.FirstOrDefault();
-            if (newVm != null)
+            var firstElement = this.OverlayUIElements.FirstOrDefault();
+            if (firstElement != null)
             {
-                if (newVm.OverlayVisualState == OverlayVisualState.Invisible)
+                if (firstElement.OverlayVisualState == OverlayVisualState.Invisible)
                 {
                     RenderOverlay(dpiEventMessage);
                     return;
                 }
                 else
                 { 
-                    newVm.IsEditMode = true;
+                    firstElement.IsEditMode = true;
 
                     if (dpiEventMessage.MinValue.HasValue)
-                        newVm.OptionMinValue = dpiEventMessage.MinValue.Value;
+                        firstElement.OptionMinValue = dpiEventMessage.MinValue.Value;
 
                     if (dpiEventMessage.MaxValue.HasValue)
-                        newVm.OptionMaxValue = dpiEventMessage.MaxValue.Value;
+                        firstElement.OptionMaxValue = dpiEventMessage.MaxValue.Value;
 
-                    newVm.OptionValue = dpiEventMessage.Value.ToString();
+                    firstElement.OptionValue = dpiEventMessage.Value.ToString();
 
-                    UpdateOverlayApplication(newVm, dpiEventMessage);
+                    UpdateOverlayApplication(firstElement, dpiEventMessage);
                 }
             }
 
